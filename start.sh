@@ -10,6 +10,6 @@ cp stubs/launcher.ini "$out/"
 mkdir -p "$out/Game"
 python3 stubs/server.py &
 server=$!
-trap 'kill $server' EXIT
+trap 'kill $server 2>/dev/null || true' EXIT
 sleep 1
 mono "$out/CyreTra.exe" "$@"
