@@ -84,7 +84,7 @@ namespace CyreTra
 
         public static string ReadBaseUrl(string appDir)
         {
-            string fallback = "http://203.0.113.10:8090/gw/";
+            string url = "http://203.0.113.10:8090/gw/";
             string ini = Path.Combine(appDir, "launcher.ini");
             if (File.Exists(ini))
             {
@@ -92,11 +92,11 @@ namespace CyreTra
                 {
                     string l = line.Trim();
                     if (l.StartsWith("url=", StringComparison.OrdinalIgnoreCase))
-                        fallback = l.Substring(4).Trim();
+                        url = l.Substring(4).Trim();
                 }
             }
-            if (!fallback.EndsWith("/")) fallback += "/";
-            return fallback;
+            if (!url.EndsWith("/")) url += "/";
+            return url;
         }
 
         public string SafePath(string rel)
