@@ -48,8 +48,7 @@ namespace CyreTra
                     var f = new ManifestFile();
                     f.Path   = Str(fd, "path");
                     f.Sha256 = Str(fd, "sha256").ToLowerInvariant();
-                    long sz; long.TryParse(Str(fd, "size"), out sz);
-                    f.Size = sz;
+                    long.TryParse(Str(fd, "size"), out f.Size);
                     m.Files.Add(f);
                 }
             }
